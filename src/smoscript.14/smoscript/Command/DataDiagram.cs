@@ -76,7 +76,7 @@ namespace smoscript.Command
 					{
 						if (ds.Tables.Count == 1 && ds.Tables[0].Rows.Count == 1)
 						{
-							DatabaseDiagram dgrm = ParseCompoundFile(new CompoundFile(
+							DatabaseDiagram dgrm = ParseCompoundFile(RootStorage.Open(
 								new MemoryStream(ds.Tables[0].Rows[0]["definition"] as byte[])));
 							if (dgrm == null)
 							{
@@ -147,14 +147,13 @@ namespace smoscript.Command
 			}
 		}
 
-		private static DatabaseDiagram ParseCompoundFile(CompoundFile cf)
+		private static DatabaseDiagram ParseCompoundFile(RootStorage cf)
 		{
-			CFStream dsref = cf.GetAllNamedEntries(
-				"DSREF-SCHEMA-CONTENTS").Cast<CFStream>().FirstOrDefault();
-			if (dsref != null)
+			CfbStream dsref;
+			if (cf.TryOpenStream("DSREF-SCHEMA-CONTENTS", out dsref))
 			{
-				byte[] diagram = new byte[dsref.Size];
-				dsref.Read(diagram, 0, (int)dsref.Size);
+				byte[] diagram = new byte[dsref.Length];
+				dsref.Read(diagram, 0, (int)dsref.Length);
 				char[] chDiagram = Encoding.Unicode.GetChars(diagram);
 				string sConnection = ReadString(chDiagram, 28);
 				int i = 28 + sConnection.Length + 5;

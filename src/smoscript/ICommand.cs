@@ -1,0 +1,7 @@
+namespace smoscript
+{
+    interface ICommand
+    {
+        void Execute(Output output, Parameters p, SmoBuilder smo);
+    }
+}
