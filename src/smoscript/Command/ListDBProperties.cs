@@ -171,7 +171,7 @@ namespace smoscript.Command
                 foreach (FileGroup fg in db.FileGroups)
                 {
                     output.WriteLine("Filegroup " + fg.Name);
-                    output.WriteLine("  Default " + fg.IsDefault.ToString() + " ReadOnly " + fg.ReadOnly.ToString() + " Size " + fg.Size.ToString("N0") + " MB");
+                    output.WriteLine("  Default " + fg.IsDefault.ToString() + " ReadOnly " + fg.ReadOnly.ToString() + " Size " + fg.Size.ToString("N0") + " kB");
                     foreach (DataFile df in fg.Files)
                     {
                         output.WriteLine("  File " + df.Name);
@@ -199,7 +199,7 @@ namespace smoscript.Command
                         catch { }
                         output.WriteLine(sLine);
 
-                        output.WriteLine("    Size " + df.Size.ToString("N0") + " MB MaxSize " + (df.MaxSize != -1 ? df.MaxSize.ToString("N0") + " MB" : "unlimited"));
+                        output.WriteLine("    Size " + df.Size.ToString("N0") + " kB MaxSize " + (df.MaxSize != -1 ? df.MaxSize.ToString("N0") + " kB" : "unlimited"));
                         output.WriteLine("    Used " + df.UsedSpace.ToString("N0") + " kB Available " + df.AvailableSpace.ToString("N0") + " kB");
                         switch (df.GrowthType)
                         {
@@ -245,7 +245,7 @@ namespace smoscript.Command
                     {
                         output.WriteLine(sLine);
                     }
-                    output.WriteLine("  Size " + lf.Size.ToString("N0") + " MB MaxSize " + (lf.MaxSize != -1 ? lf.MaxSize.ToString("N0") + " MB" : "unlimited"));
+                    output.WriteLine("  Size " + lf.Size.ToString("N0") + " kB MaxSize " + (lf.MaxSize != -1 ? lf.MaxSize.ToString("N0") + " kB" : "unlimited"));
                     output.WriteLine("  Used " + lf.UsedSpace.ToString("N0") + " kB");
                     switch (lf.GrowthType)
                     {

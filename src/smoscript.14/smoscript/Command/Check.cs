@@ -110,6 +110,8 @@ ORDER BY 6,2,3", conn);
 			{
 				foreach (DatabaseObject o in ol)
 				{
+					if (!p.ObjectNameMatches(o.Name, o.Schema + "." + o.Name))
+						continue;
 					CheckObject(conn, p, o);
 					if (!p.CheckErrorsOnly || !string.IsNullOrEmpty(o.Message))
 						output.WriteLine(o.Schema + "." + o.Name + "\t" + o.TypeDesc + "\t" + o.Status + "\t" + o.Message);

@@ -46,7 +46,7 @@ namespace smoscript.Command
 							foreach (Microsoft.SqlServer.Management.Smo.Check c in t.Checks)
 								FindString(output, o, "Check " + c.Name, c.Text, p);
 							foreach (Microsoft.SqlServer.Management.Smo.Column col in t.Columns)
-								FindString(output, o, "Column " + col.Name + " default", col.Default, p);
+								FindString(output, o, "Column " + col.Name + " default", col.DefaultConstraint != null ? col.DefaultConstraint.Text : col.Default, p);
 						}
 						else if (o is Microsoft.SqlServer.Management.Smo.View)
 						{

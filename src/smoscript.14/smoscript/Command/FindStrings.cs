@@ -8,7 +8,7 @@ namespace smoscript.Command
 	class FindStrings : ICommand
 	{
 		private Regex rexFindLiterals =
-			new Regex(@"'(([^']|'')*?)'[^']", RegexOptions.Singleline);
+			new Regex(@"'(([^']|'')*?)'(?!')", RegexOptions.Singleline);
 
 		public void Execute(Output output, Parameters p, SmoBuilder smo)
 		{
@@ -49,7 +49,7 @@ namespace smoscript.Command
 							foreach (Microsoft.SqlServer.Management.Smo.Check c in t.Checks)
 								ExtractStringLiterals(o, "Check " + c.Name, c.Text, p);
 							foreach (Microsoft.SqlServer.Management.Smo.Column col in t.Columns)
-								ExtractStringLiterals(o, "Column " + col.Name + " default", col.Default, p);
+								ExtractStringLiterals(o, "Column " + col.Name + " default", col.DefaultConstraint != null ? col.DefaultConstraint.Text : col.Default, p);
 						}
 						else if (o is Microsoft.SqlServer.Management.Smo.View)
 						{
