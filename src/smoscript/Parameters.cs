@@ -99,16 +99,12 @@ namespace smoscript
 
         public bool ObjectNameMatches(NamedSmoObject o)
         {
-            return ObjectNameMatches(o.Name, SmoHelper.GetFullName(o));
-        }
-
-        public bool ObjectNameMatches(string sName, string sFullName)
-        {
             if (string.IsNullOrEmpty(Object))
                 return true;
+            string sFullName = SmoHelper.GetFullName(o);
             if (ObjectLike)
-                return SmoHelper.Like(sName, Object) || SmoHelper.Like(sFullName, Object);
-            return string.Compare(sName, Object, StringComparison.CurrentCultureIgnoreCase) == 0
+                return SmoHelper.Like(o.Name, Object) || SmoHelper.Like(sFullName, Object);
+            return string.Compare(o.Name, Object, StringComparison.CurrentCultureIgnoreCase) == 0
                 || string.Compare(sFullName, Object, StringComparison.CurrentCultureIgnoreCase) == 0;
         }
     }

@@ -110,7 +110,7 @@ ORDER BY 6,2,3", conn);
 			{
 				foreach (DatabaseObject o in ol)
 				{
-					if (!p.ObjectNameMatches(o.Name, o.Schema + "." + o.Name))
+					if (!ObjectNameMatches(p, o))
 						continue;
 					CheckObject(conn, p, o);
 					if (!p.CheckErrorsOnly || !string.IsNullOrEmpty(o.Message))
